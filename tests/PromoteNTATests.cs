@@ -33,15 +33,15 @@ namespace Assembly.PromoteNTA
             }
         }
 
-        private static void WriteNotepadAndFoo(string keyName)
+        private static byte[] NotepadAndFoo()
         {
-            Write(keyName, TrayNotify.Program.BuildIconStreams(@"C:\Windows\notepad.exe", @"C:\Tools\Foo\foo.exe"));
+            return TrayNotify.Program.BuildIconStreams(@"C:\Windows\notepad.exe", @"C:\Tools\Foo\foo.exe");
         }
 
         [Fact]
         public void ReadsTheStateOfTheNamedApplication()
         {
-            byte[] value = TrayNotify.Program.BuildIconStreams(@"C:\Windows\notepad.exe", @"C:\Tools\Foo\foo.exe");
+            byte[] value = NotepadAndFoo();
             value[20 + 1640 + 528] = 1;
             Write(NewKey, value);
 
@@ -52,7 +52,7 @@ namespace Assembly.PromoteNTA
         [Fact]
         public void PromotesOnlyTheNamedApplicationToShow()
         {
-            WriteNotepadAndFoo(NewKey);
+            Write(NewKey, NotepadAndFoo());
 
             Assert.Equal(PromoteNTA.PromoteState.PS_Show, PromoteNTA.PromoteNotificationTrayApp("foo.exe"));
             Assert.Equal(PromoteNTA.PromoteState.PS_Show, PromoteNTA.GetNotificationTrayAppState("foo.exe"));
@@ -63,7 +63,7 @@ namespace Assembly.PromoteNTA
         [Fact]
         public void SetsTheChosenState()
         {
-            WriteNotepadAndFoo(NewKey);
+            Write(NewKey, NotepadAndFoo());
 
             Assert.Equal(PromoteNTA.PromoteState.PS_Hidden, PromoteNTA.PromoteNotificationTrayApp(@"Windows\notepad", PromoteNTA.PromoteState.PS_Hidden));
             Assert.Equal(PromoteNTA.PromoteState.PS_Hidden, PromoteNTA.GetNotificationTrayAppState(@"Windows\notepad"));
@@ -84,7 +84,7 @@ namespace Assembly.PromoteNTA
         [Fact]
         public void FallsBackToTheOlderKey()
         {
-            WriteNotepadAndFoo(OldKey);
+            Write(OldKey, NotepadAndFoo());
 
             Assert.Equal(PromoteNTA.PromoteState.PS_NotifyOnly, PromoteNTA.GetNotificationTrayAppState("foo"));
             Assert.Equal(PromoteNTA.PromoteState.PS_Show, PromoteNTA.PromoteNotificationTrayApp("foo"));
@@ -94,7 +94,7 @@ namespace Assembly.PromoteNTA
         [Fact]
         public void MatchesOtherCaseOnlyWhenTheSearchIsCaseInsensitive()
         {
-            WriteNotepadAndFoo(NewKey);
+            Write(NewKey, NotepadAndFoo());
 
             PromoteNTA.PromoteNotificationTrayApp(@"WINDOWS\NOTEPAD", true, PromoteNTA.PromoteState.PS_Hidden);
             Assert.Equal(0, StateByte(NewKey, 0));
