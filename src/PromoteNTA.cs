@@ -41,7 +41,9 @@ namespace Assembly.PromoteNTA
         }
         
         #region Members
+        [ThreadStatic]
         private static PromoteState gPromoteState = PromoteState.PS_NotFoundorError;
+        [ThreadStatic]
         private static bool getValue = false;
         #endregion
         
@@ -65,7 +67,8 @@ namespace Assembly.PromoteNTA
         public static PromoteState GetNotificationTrayAppState(string applicationName, bool caseSensitive)
         {
             // The getter reuses the setter path, and this static flag makes that path only read
-            // the state byte and skip the registry write. Concurrent calls share the flag.
+            // the state byte and skip the registry write. The flag is kept per thread, so
+            // concurrent calls don't share it.
             getValue = true;
             try
             {
@@ -192,6 +195,8 @@ namespace Assembly.PromoteNTA
             #region Obtain current state
             for (int outerCount = 0; outerCount < storedBlocks.Count; outerCount++)
             {
+                // Each record's name text starts empty, so no text runs over from the one before.
+                currentItem = null;
                 // Only the first 528 bytes of each 1640-byte record are read, because they hold
                 // the application path. The rest of the record is skipped.
                 for (int innerCount = 0; innerCount < 1639; innerCount++)
@@ -229,8 +234,8 @@ namespace Assembly.PromoteNTA
                 }
             }
             #endregion
-            // If no record matched, nothing is written and the method returns the current value of
-            // the static gPromoteState.
+            // If no record matched, nothing is written and the method returns PS_NotFoundorError.
+            gPromoteState = PromoteState.PS_NotFoundorError;
             if (exists)
             {
                 if (getValue)

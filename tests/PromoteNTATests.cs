@@ -47,6 +47,7 @@ namespace Assembly.PromoteNTA
 
             Assert.Equal(PromoteNTA.PromoteState.PS_Hidden, PromoteNTA.GetNotificationTrayAppState("foo.exe"));
             Assert.Equal(PromoteNTA.PromoteState.PS_NotifyOnly, PromoteNTA.GetNotificationTrayAppState("notepad.exe"));
+            Assert.Equal(PromoteNTA.PromoteState.PS_NotFoundorError, PromoteNTA.GetNotificationTrayAppState("missing.exe"));
         }
 
         [Fact]
@@ -56,6 +57,7 @@ namespace Assembly.PromoteNTA
 
             Assert.Equal(PromoteNTA.PromoteState.PS_Show, PromoteNTA.PromoteNotificationTrayApp("foo.exe"));
             Assert.Equal(PromoteNTA.PromoteState.PS_Show, PromoteNTA.GetNotificationTrayAppState("foo.exe"));
+            Assert.Equal(PromoteNTA.PromoteState.PS_NotFoundorError, PromoteNTA.PromoteNotificationTrayApp("missing.exe"));
             Assert.Equal(0, StateByte(NewKey, 0));
             Assert.Equal(2, StateByte(NewKey, 1));
         }
