@@ -244,11 +244,11 @@ namespace Assembly.PromoteNTA
                     switch (((List<byte>)storedBlocks[finalBlock])[528])
                     {
                             // notify only
-                        case (int)0: gPromoteState = PromoteState.PS_NotifyOnly; break;
+                        case 0: gPromoteState = PromoteState.PS_NotifyOnly; break;
                             // hidden
-                        case (int)1: gPromoteState = PromoteState.PS_Hidden; break;
+                        case 1: gPromoteState = PromoteState.PS_Hidden; break;
                             // show
-                        case (int)2: gPromoteState = PromoteState.PS_Show; break;
+                        case 2: gPromoteState = PromoteState.PS_Show; break;
                             // otherwise - not found or error...
                         default: gPromoteState = PromoteState.PS_NotFoundorError; break;
                     }
