@@ -189,7 +189,6 @@ namespace Assembly.PromoteNTA
             
             string currentItem = null;
             bool exists = false;
-            int b = 0;
             int finalBlock = 0;
             
             #region Obtain current state
@@ -257,9 +256,8 @@ namespace Assembly.PromoteNTA
                 {
                     
                     // The enum's integer value (0, 1 or 2) is the byte stored in the record.
-                    b = Convert.ToInt32(promoteState);
                     // Here we change the bytes to promote the specified element into the requested state
-                    ((List<byte>)storedBlocks[finalBlock])[528] = (byte)b;
+                    ((List<byte>)storedBlocks[finalBlock])[528] = (byte)promoteState;
 
                     // retrieve the original format
                     byte[] original = GetOriginalFormat(storedBlocks, notificationIcons.Length);
